@@ -441,6 +441,63 @@ namespace USatellitePPT
             hookingThread.Start();
         }
 
+        private void tryToHookRunningPresentation()
+        {
+            Console.WriteLine("Suche laufende Präsentation..." + DateTime.Now.ToLongTimeString());
+            sendPPTState(PPTStateEnum.PPT_Accessing);
+
+            while (true)
+            {
+                try
+                {
+                    Application application = Marshal.GetActiveObject("PowerPoint.Application") as Application;
+                    if (application != null && application.Presentations.Count > 0)
+                    {
+                        pptApplication = application;
+                        sendPPTState(PPTStateEnum.PPT_Loaded);
+
+                        presentation = pptApplication.ActivePresentation;
+                        sendPPTState(PPTStateEnum.Pesentation_Found);
+
+                        slides = presentation.Slides;
+                        slidescount = slides.Count;
+                        try
+                        {
+                            slide = presentation.SlideShowWindow.View.Slide;
+                        }
+                        catch (Exception e)
+                        {
+                            slide = slides[1];
+                        }
+                        slideIndex = slide.SlideIndex;
+
+                        pptApplication.SlideShowNextSlide += PptApplication_SlideShowNextSlide;
+                        pptApplication.SlideShowNextClick += PptApplication_SlideShowNextClick;
+                        pptApplication.SlideSelectionChanged += pptApplication_SlideSelectionChanged;
+                        pptApplication.PresentationOpen += pptApplication_PresentationOpen;
+                        pptApplication.PresentationClose += PptApplication_PresentationClose;
+
+                        presetationHookingIsReady = true;
+                        sendPPTState(PPTStateEnum.Ready);
+                        Console.WriteLine("Präsentation verbunden..." + DateTime.Now.ToLongTimeString());
+
+                        prepareDataForSending(slideIndex, presentation);
+                        this.Dispatcher.Invoke(() =>
+                        {
+                            showCurrentSlideIndex(slideIndex);
+                            checkNDIConditions();
+                        });
+                        return;
+                    }
+                }
+                catch (Exception e)
+                {
+                }
+
+                Thread.Sleep(500);
+            }
+        }
+
         private void loadPPT()
         {
             if (Config.PPTFile.Length == 0 || !File.Exists(Config.PPTFile) || !isPresentationFile(Config.PPTFile))
