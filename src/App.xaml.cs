@@ -23,15 +23,15 @@ namespace USatellitePPT
             emessage = buildEMessage(e.Exception, emessage);
 
             emessage = "UNIVERSE v." + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString() + " - " + DateTime.Now.ToLongDateString() + " | " + DateTime.Now.ToLongTimeString() + "\n\n\n" + emessage;
-            // The name has minute precision, so two errors in the same minute share a file, and
-            // WriteAllText keeps only the later one.
+            // The name has minute precision, so two errors in the same minute share a file; each
+            // is appended after the one before.
             string filename = "UErrorLog_" + DateTime.Now.ToShortDateString().Replace("/", "_").Replace("\\", "_") + "_" + DateTime.Now.ToShortTimeString().Replace(":", "_") + ".txt";
             filename = filename.Replace(":", "_").Replace("\\", "/");
 
             string folder = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + "/USatellitePPT/Logs";
             if (!System.IO.Directory.Exists(folder)) System.IO.Directory.CreateDirectory(folder);
 
-            System.IO.File.WriteAllText(folder + "/" + filename, emessage);
+            System.IO.File.AppendAllText(folder + "/" + filename, emessage);
             // Marking the exception handled keeps the application running after logging.
             e.Handled = true;
         }

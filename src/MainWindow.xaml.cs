@@ -684,7 +684,7 @@ namespace USatellitePPT
         private void startListeningToHeartBeat()
         {
             if (reader != null) reader.Close();
-            sendingInProgress = false;
+            sendingInProgress = 0;
             Console.WriteLine("Empfange Heartbeat...");
             try
             {
@@ -786,12 +786,15 @@ namespace USatellitePPT
         {
             pingTimer.Stop();
             if (universeClient == null) return;
+            while (Interlocked.CompareExchange(ref sendingInProgress, 1, 0) == 1) Thread.Sleep(10);
             try
             {
                 universeClient.GetStream().Write(new byte[1] { 0}, 0, 1);
+                sendingInProgress = 0;
             }
             catch (Exception ex)
             {
+                sendingInProgress = 0;
                 resetConnection();
                 Console.WriteLine("Connection lost.");
                 return;
@@ -840,6 +843,7 @@ namespace USatellitePPT
             catch (Exception e)
             {
                 Console.WriteLine("Error connecting to UNIVERSE: " + e.Message);
+                universeClient.Close();
                 universeClient = null;
                 this.Dispatcher.BeginInvoke(new guiBoolDelegate(showConnectionState), new object[] { false });
                 return;
@@ -1218,15 +1222,14 @@ namespace USatellitePPT
                 buffer.Add((byte)rand.Next(0, 255));
         }
 
-        private bool sendingInProgress = false;
+        private int sendingInProgress = 0;
         private Timer inputTimer = new Timer(1000);
         private void sendToUniverse(byte[] buffer)
         {
             if (universeClient == null) return;
             if (!universeClient.Connected) return;
             if (buffer.Length > 1) pingTimer.Stop();
-            while (sendingInProgress) Thread.Sleep(10);
-            sendingInProgress = true;
+            while (Interlocked.CompareExchange(ref sendingInProgress, 1, 0) == 1) Thread.Sleep(10);
             try
             {
                 universeClient.GetStream().Flush();
@@ -1235,13 +1238,13 @@ namespace USatellitePPT
             }
             catch (Exception exc)
             {
-                sendingInProgress = false;
+                sendingInProgress = 0;
                 Console.WriteLine("Error sending to UNIVERSE: " + exc.Message);
                 resetConnection();
             }
 
             if (buffer.Length > 1) pingTimer.Start();
-            sendingInProgress = false;
+            sendingInProgress = 0;
         }
         #endregion
         #region Configuration
@@ -1383,9 +1386,9 @@ namespace USatellitePPT
                 foreach (var found in searchResult)
                     resultString += found + "^";
 
-                if (resultString.Length > 0)
+                if (resultString.Length > 0 || lastWatchFolderResult.Length > 0)
                 {
-                    resultString = resultString.Substring(0, resultString.Length - 1);
+                    if (resultString.Length > 0) resultString = resultString.Substring(0, resultString.Length - 1);
                     if (resultString == lastWatchFolderResult) return;
                     lastWatchFolderResult = resultString;
                     sendFolderResultsToClients(resultString);

@@ -41,7 +41,8 @@ namespace USatellitePPT
         public void stopSendingNDI()
         {
             // This only clears the flag. The loop exits on its next pass, which can be after the
-            // connection wait, and then disposes the sender.
+            // connection wait, and then disposes the sender. A thread that startSendNDI has replaced
+            // exits the same way even if the flag is set again.
             sendingEnabled = false;
         }
 
@@ -62,8 +63,9 @@ namespace USatellitePPT
                 return;
             }
 
-            // The size is read once, so later display changes do not resize the frame. The rate is
-            // 30000/1001, about 29.97 fps.
+            // The area is read once, so later display changes do not move or resize the frame. The
+            // rate is 30000/1001, about 29.97 fps.
+            Point origin = Screen.AllScreens[0].WorkingArea.Location;
             int width =  Screen.AllScreens[0].WorkingArea.Width;
             int height = Screen.AllScreens[0].WorkingArea.Height;
 
@@ -77,7 +79,7 @@ namespace USatellitePPT
             Bitmap screenBitmap = new Bitmap(vFrame.Width, vFrame.Height, vFrame.Stride, System.Drawing.Imaging.PixelFormat.Format32bppPArgb, vFrame.BufferPtr);
 
 
-            while(sendingEnabled)
+            while(sendingEnabled && sendingThread == Thread.CurrentThread)
             { 
                 // Waits up to 10000 ms for a receiver. With none, it pauses 50 ms and checks
                 // again, so nothing is captured or sent.
@@ -93,7 +95,7 @@ namespace USatellitePPT
                     {
                       // The bitmap wraps the frame's buffer, so this copy fills the frame sent
                       // below. A failed copy leaves the previous image, which is sent again.
-                      g.CopyFromScreen(Point.Empty, Point.Empty, new System.Drawing.Size(width, height));
+                      g.CopyFromScreen(origin, Point.Empty, new System.Drawing.Size(width, height));
                     }
                     catch(Exception)
                     {
@@ -105,6 +107,8 @@ namespace USatellitePPT
             }
 
             sender.Dispose();
+            screenBitmap.Dispose();
+            vFrame.Dispose();
         }
     }
 }

@@ -1,9 +1,10 @@
 // Stand-in for the NDI .NET wrapper (namespaces NewTek and NewTek.NDI), which no package registry
 // serves. NDI streams video to receivers over a network; this stand-in sends nothing. Its Sender acts
-// as one connected receiver and keeps a copy of the last frame it was sent in LastFrame, so that what
-// would be streamed can be read.
+// as one connected receiver, keeps a copy of the last frame it was sent in LastFrame and counts the
+// Senders not yet disposed in Open, so that what would be streamed, and by how many, can be read.
 using System;
 using System.Runtime.InteropServices;
+using System.Threading;
 
 namespace NewTek
 {
@@ -21,7 +22,7 @@ namespace NewTek.NDI
     /// <summary>
     /// A video frame that owns a 32-bit-per-pixel buffer of Stride * Height bytes at BufferPtr.
     /// </summary>
-    public class VideoFrame
+    public class VideoFrame : IDisposable
     {
         public VideoFrame(int width, int height, float aspectRatio, int frameRateNumerator, int frameRateDenominator, NDIlib.frame_format_type_e format)
         {
@@ -34,6 +35,12 @@ namespace NewTek.NDI
         ~VideoFrame()
         {
             Marshal.FreeHGlobal(BufferPtr);
+        }
+
+        public void Dispose()
+        {
+            Marshal.FreeHGlobal(BufferPtr);
+            GC.SuppressFinalize(this);
         }
 
         public int Width { get; }
@@ -49,8 +56,14 @@ namespace NewTek.NDI
         /// </summary>
         public static volatile VideoFrame LastFrame;
 
+        /// <summary>
+        /// How many Senders are created and not yet disposed.
+        /// </summary>
+        public static int Open;
+
         public Sender(string sourceName, bool clockVideo, bool clockAudio, string[] groups, string failoverName)
         {
+            Interlocked.Increment(ref Open);
         }
 
         /// <summary>
@@ -72,6 +85,7 @@ namespace NewTek.NDI
 
         public void Dispose()
         {
+            Interlocked.Decrement(ref Open);
         }
     }
 }

@@ -51,5 +51,23 @@ namespace USatellitePPT.Tests
             Thread.Sleep(500);
             Assert.Null(Sender.LastFrame);
         }
+
+        [Fact]
+        public void RestartWhileStreamingLeavesOneSender()
+        {
+            NDISender ndiSender = new NDISender();
+            Sender.LastFrame = null;
+            ndiSender.startSendNDI("UV SatPPT-PPT", System.Net.Dns.GetHostName());
+            DateTime deadline = DateTime.Now.AddSeconds(20);
+            while (Sender.LastFrame == null && DateTime.Now < deadline) Thread.Sleep(50);
+
+            ndiSender.stopSendingNDI();
+            ndiSender.startSendNDI("UV SatPPT-PPT", System.Net.Dns.GetHostName());
+            Thread.Sleep(1000);
+            int open = Sender.Open;
+            ndiSender.stopSendingNDI();
+            Thread.Sleep(1000);
+            Assert.Equal(1, open);
+        }
     }
 }
