@@ -77,7 +77,7 @@ namespace USatellitePPT
 
         private Application pptApplication = null;
 
-        private bool presetationHookingIsReady = false;
+        private bool presentationHookingIsReady = false;
 
         public MainWindow()
         {
@@ -436,7 +436,7 @@ namespace USatellitePPT
                 {
                 }
 
-            presetationHookingIsReady = false;
+            presentationHookingIsReady = false;
             hookingThread = new Thread(tryToHookRunningPresentation) { IsBackground = true };
             hookingThread.Start();
         }
@@ -477,7 +477,7 @@ namespace USatellitePPT
                         pptApplication.PresentationOpen += pptApplication_PresentationOpen;
                         pptApplication.PresentationClose += PptApplication_PresentationClose;
 
-                        presetationHookingIsReady = true;
+                        presentationHookingIsReady = true;
                         sendPPTState(PPTStateEnum.Ready);
                         Console.WriteLine("Präsentation verbunden..." + DateTime.Now.ToLongTimeString());
 
@@ -679,16 +679,16 @@ namespace USatellitePPT
         }
         #region Client stuff
 
-        private UdpClient reader = null;
+        private UdpClient heartbeatClient = null;
         private byte[] clientReadBuffer = new byte[1024];
         private void startListeningToHeartBeat()
         {
-            if (reader != null) reader.Close();
+            if (heartbeatClient != null) heartbeatClient.Close();
             sendingInProgress = 0;
             Console.WriteLine("Empfange Heartbeat...");
             try
             {
-                reader = new UdpClient(15549);
+                heartbeatClient = new UdpClient(15549);
             }
             catch (Exception exc)
             {
@@ -698,7 +698,7 @@ namespace USatellitePPT
 
             try
             {
-                reader.BeginReceive(Receive, new object());
+                heartbeatClient.BeginReceive(Receive, new object());
             }
             catch (Exception e)
             {
@@ -713,7 +713,7 @@ namespace USatellitePPT
             byte[] receiveBytes = null;
             try
             {
-                receiveBytes = reader.EndReceive(ar, ref sender);
+                receiveBytes = heartbeatClient.EndReceive(ar, ref sender);
             }
             catch (Exception e)
             {
@@ -722,12 +722,12 @@ namespace USatellitePPT
 
             if (universeClient != null && universeClient.Connected) return;
 
-            bool xorToggle = false;
+            bool oddIndex = false;
             for (int i = 0; i < receiveBytes.Length; i++)
             {
-                if (xorToggle) receiveBytes[i] -= 15;
+                if (oddIndex) receiveBytes[i] -= 15;
                 else receiveBytes[i] += 21;
-                xorToggle = !xorToggle;
+                oddIndex = !oddIndex;
             }
 
             string receiveString = Encoding.ASCII.GetString(receiveBytes);
@@ -758,7 +758,7 @@ namespace USatellitePPT
 
             try
             {
-                reader.BeginReceive(Receive, new object());
+                heartbeatClient.BeginReceive(Receive, new object());
             }
             catch (Exception e)
             {
@@ -1044,7 +1044,7 @@ namespace USatellitePPT
                 return;
             }
 
-            if (!presetationHookingIsReady && data[3] != 6)
+            if (!presentationHookingIsReady && data[3] != 6)
             {
                 Console.WriteLine("Hooking im Gange - breche ab.");
                 if (data[3] == 7) lastWatchFolderResult = "";
@@ -1249,7 +1249,7 @@ namespace USatellitePPT
         #endregion
         #region Configuration
 
-        public static object LoadConfiguration(string configPath, object configType, bool showError,
+        public static object LoadConfiguration(string configPath, object defaultConfig, bool showError,
             bool createIfEmpty)
         {
             if (configPath.Length == 0 || !File.Exists(configPath))
@@ -1257,27 +1257,27 @@ namespace USatellitePPT
                 if (createIfEmpty)
                 {
                     if (showError) MessageBox.Show("Config file not existing - creating new by default.");
-                    SaveConfiguration(configPath, configType, showError);
-                    return configType;
+                    SaveConfiguration(configPath, defaultConfig, showError);
+                    return defaultConfig;
                 }
 
                 return null;
             }
 
-            var serializer = new XmlSerializer(configType.GetType());
+            var serializer = new XmlSerializer(defaultConfig.GetType());
             try
             {
                 using (StreamReader reader = new StreamReader(configPath))
                 {
-                    var gui = serializer.Deserialize(reader);
+                    var config = serializer.Deserialize(reader);
                     reader.Close();
-                    return gui;
+                    return config;
                 }
             }
             catch (Exception e)
             {
                 if (showError) MessageBox.Show("Fehler beim Laden der Konfigurationdatei: " + e.Message);
-                if (createIfEmpty) return configType;
+                if (createIfEmpty) return defaultConfig;
             }
 
             return null;
@@ -1316,12 +1316,12 @@ namespace USatellitePPT
         #endregion
 
 
-        public void killProcessIdByWindowTitle(String AppId)
+        public void killProcessIdByWindowTitle(String windowTitle)
         {
             Process[] pList = Process.GetProcesses();
             for (int i = 0; i < pList.Length; i++)
             {
-                if(pList[i].MainWindowTitle.Equals(AppId) || pList[i].ProcessName.Contains("POWERPNT"))
+                if(pList[i].MainWindowTitle.Equals(windowTitle) || pList[i].ProcessName.Contains("POWERPNT"))
                 {
                     pList[i].Kill();
                 }
