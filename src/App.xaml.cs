@@ -19,8 +19,7 @@ namespace USatellitePPT
 
         private void Current_DispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
         {
-            string emessage = "";
-            emessage = buildEMessage(e.Exception, emessage);
+            string emessage = buildEMessage(e.Exception, "");
 
             emessage = "UNIVERSE v." + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString() + " - " + DateTime.Now.ToLongDateString() + " | " + DateTime.Now.ToLongTimeString() + "\n\n\n" + emessage;
             // The name has minute precision, so two errors in the same minute share a file; each

@@ -832,8 +832,7 @@ namespace USatellitePPT
 
             string msg = myIP + "|" + GetUUID()+"PPT"+"|" + 2 + "|" + this.Config.Name;
 
-            UTF8Encoding buff1 = new System.Text.UTF8Encoding();
-            byte[] data = buff1.GetBytes(msg);
+            byte[] data = new UTF8Encoding().GetBytes(msg);
 
             universeClient = new TcpClient();
             try
@@ -964,7 +963,7 @@ namespace USatellitePPT
                         {
                             try
                             {
-                                var test = IPAddress.Parse(ip.Address.ToString());
+                                IPAddress.Parse(ip.Address.ToString());
                                 add.Add(ip.Address.ToString());
                             }
                             catch (Exception e)
@@ -1411,13 +1410,11 @@ namespace USatellitePPT
                 nFiles.Add(fi);
             }
 
-            FileInfo[] fis = nFiles.ToArray();
-
-            if (Config.SortRule == "Name") return fis.OrderBy(f => f.Name).Select(x => x.FullName).ToArray();
-            else if (Config.SortRule == "Newest First") return fis.OrderBy(f => f.CreationTime).Select(x => x.FullName).ToArray();
-            else if (Config.SortRule == "Latest First") return fis.OrderBy(f => f.CreationTime).Select(x => x.FullName).Reverse().ToArray();
-            else if (Config.SortRule == "Newest Changed First") return fis.OrderBy(f => f.LastWriteTime).Select(x => x.FullName).ToArray();
-            else if (Config.SortRule == "Latest Changed First") return fis.OrderBy(f => f.LastWriteTime).Select(x => x.FullName).Reverse().ToArray();
+            if (Config.SortRule == "Name") return nFiles.OrderBy(f => f.Name).Select(x => x.FullName).ToArray();
+            else if (Config.SortRule == "Newest First") return nFiles.OrderBy(f => f.CreationTime).Select(x => x.FullName).ToArray();
+            else if (Config.SortRule == "Latest First") return nFiles.OrderBy(f => f.CreationTime).Select(x => x.FullName).Reverse().ToArray();
+            else if (Config.SortRule == "Newest Changed First") return nFiles.OrderBy(f => f.LastWriteTime).Select(x => x.FullName).ToArray();
+            else if (Config.SortRule == "Latest Changed First") return nFiles.OrderBy(f => f.LastWriteTime).Select(x => x.FullName).Reverse().ToArray();
 
             return new string[0];
         }

@@ -71,7 +71,7 @@ namespace USatellitePPT
 
 
             // create a video frame
-            VideoFrame vFrame = new VideoFrame(width, height, (float)width / (float)height, 30000, 1001, NDIlib.frame_format_type_e.frame_format_type_progressive);
+            VideoFrame vFrame = new VideoFrame(width, height, (float)width / height, 30000, 1001, NDIlib.frame_format_type_e.frame_format_type_progressive);
 
             // Wrap up that buffer in a Bitmap.
             // Note that the Stride must be padded to DWORD boundaries per the DIB file format standard for Win32
